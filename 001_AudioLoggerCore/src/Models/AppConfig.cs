@@ -36,6 +36,28 @@ public class AppSettings
 }
 
 /// <summary>
+/// Configuration du serveur Web (API REST et tableau de bord)
+/// </summary>
+public class WebServerConfig
+{
+    public int Port { get; set; } = 5000;
+}
+
+/// <summary>
+/// Configuration de l'authentification
+/// </summary>
+public class AuthenticationConfig
+{
+}
+
+/// <summary>
+/// Configuration de la journalisation
+/// </summary>
+public class LoggingConfig
+{
+}
+
+/// <summary>
 /// Configuration du serveur WebSocket
 /// </summary>
 public class WebSocketConfig

@@ -376,3 +376,66 @@ public class LicenseLimits
     [System.Text.Json.Serialization.JsonPropertyName("max_recording_minutes")]
     public int MaxRecordingMinutes { get; set; }
 }
+
+/// <summary>
+/// Réponse du serveur de licences, gardée aussi en cache local
+/// </summary>
+public class LicenseInfo
+{
+    [System.Text.Json.Serialization.JsonPropertyName("status")]
+    public string? Status { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("reason")]
+    public string? Reason { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("type")]
+    public string? Type { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("expires_at")]
+    public DateTime? ExpiresAt { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("limits")]
+    public LicenseLimits? Limits { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("activated_devices")]
+    public int ActivatedDevices { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("max_devices")]
+    public int MaxDevices { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("license_key")]
+    public string? LicenseKey { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("hwid")]
+    public string? HWID { get; set; }
+}
+
+/// <summary>
+/// Lit et écrit les dates au format MySQL "yyyy-MM-dd HH:mm:ss" ; null reste null
+/// </summary>
+public class MySqlDateTimeConverter : System.Text.Json.Serialization.JsonConverter<DateTime?>
+{
+    private const string Format = "yyyy-MM-dd HH:mm:ss";
+
+    public override bool HandleNull => true;
+
+    public override DateTime? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        var value = reader.TokenType == JsonTokenType.Null ? null : reader.GetString();
+        if (string.IsNullOrEmpty(value))
+            return null;
+
+        return DateTime.TryParseExact(value, Format, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.None, out var date)
+            ? date
+            : DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    public override void Write(Utf8JsonWriter writer, DateTime? value, JsonSerializerOptions options)
+    {
+        if (value.HasValue)
+            writer.WriteStringValue(value.Value.ToString(Format, System.Globalization.CultureInfo.InvariantCulture));
+        else
+            writer.WriteNullValue();
+    }
+}

@@ -68,3 +68,27 @@ public class UpdateCheckService
         }
     }
 }
+
+/// <summary>
+/// Réponse du serveur de mises à jour
+/// </summary>
+public class UpdateInfo
+{
+    [System.Text.Json.Serialization.JsonPropertyName("success")]
+    public bool Success { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("current_version")]
+    public string? CurrentVersion { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("latest_version")]
+    public string? LatestVersion { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("update_available")]
+    public bool UpdateAvailable { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("release_notes")]
+    public string[]? ReleaseNotes { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("download_url")]
+    public string? DownloadUrl { get; set; }
+}

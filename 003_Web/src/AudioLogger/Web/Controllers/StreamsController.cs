@@ -182,7 +182,7 @@ public class StreamsController : ControllerBase
                 int activeCount = 0;
                 if (status?.Statuses != null)
                 {
-                    foreach (var item in (System.Collections.IEnumerable)status.Statuses)
+                    foreach (dynamic item in (System.Collections.IEnumerable)status.Statuses)
                     {
                         // Streams in Starting count as active along with Recording, so two quick
                         // start requests cannot both slip under the limit before either begins

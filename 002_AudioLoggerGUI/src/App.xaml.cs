@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AudioLogger.GUI
+{
+    public partial class App : Application
+    {
+    }
+}
