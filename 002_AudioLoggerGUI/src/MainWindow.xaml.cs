@@ -126,6 +126,7 @@ namespace AudioLogger.GUI
             _licenseService = new LicenseService("https://api.licensing.example", ""); // N'utilise plus HWID
             _recordingService = new AudioRecordingService(_configService, _licenseService);
             _cleanupService = new CleanupService(_configService);
+            _cleanupService.Start();
             
             // Initialiser la synchronisation d'état (écriture seule - GUI)
             _statusSyncService = new StatusSyncService(_recordingService, sharedStatusPath, _licenseService);

@@ -134,6 +134,7 @@ class Program
 
         var recordingService = app.Services.GetRequiredService<AudioRecordingService>();
         var cleanupService = app.Services.GetRequiredService<CleanupService>();
+        cleanupService.Start();
 
         Serilog.Log.Information("AudioLogger Web Server démarré");
 

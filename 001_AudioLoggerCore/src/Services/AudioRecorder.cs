@@ -371,9 +371,8 @@ public class AudioRecorder : IDisposable
                     
                     Log.Debug("Début de l'écriture dans le fichier");
                     
-                    // FileMode.Create truncates the file. GenerateFileName keys names by hour
-                    // only, so a reconnect or rotation within the same hour overwrites the earlier
-                    // file from that hour.
+                    // FileMode.Create truncates the file. GenerateFileName keys names by the
+                    // second the file starts, so each file gets its own name.
                     using (var fileStream = new FileStream(currentFile, FileMode.Create, FileAccess.Write, FileShare.Read))
                     {
                         // A file closes after RecordingDurationMinutes of wall-clock time,
@@ -968,12 +967,12 @@ public class AudioRecorder : IDisposable
     private string GenerateFileName(DateTime timestamp)
     {
         // Invalid file-name characters become "_", for example "Radio:FM" becomes "Radio_FM". The
-        // name keeps only the date and hour, so two files in the same hour share a name.
+        // name carries the start time down to the second.
         var safeName = string.Join("_", _config.Name.Split(Path.GetInvalidFileNameChars()));
         // The extension is the lowercased enum name, so MP3 gives ".mp3" regardless of the real
         // stream content.
         var extension = _config.Format.ToString().ToLower();
-        return $"{safeName}_{timestamp:yyyy-MM-dd}_{timestamp:HH}.{extension}";
+        return $"{safeName}_{timestamp:yyyy-MM-dd}_{timestamp:HH-mm-ss}.{extension}";
     }
 
     private void UpdateStreamStatus(long currentSize)

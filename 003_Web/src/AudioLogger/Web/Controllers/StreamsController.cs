@@ -153,8 +153,9 @@ public class StreamsController : ControllerBase
             if (existing == null)
                 return NotFound();
 
-            // The stream is stopped before its configuration is removed.
-            _recordingService.StopStream(id);
+            // The stream is stopped before its configuration is removed: the recorder host carries
+            // out the queued stop.
+            CommandQueueService.QueueCommand("stop", id);
             _configService.RemoveAudioStream(id);
             return NoContent();
         }

@@ -82,8 +82,18 @@ namespace AudioLogger.Web.Controllers
         {
             try
             {
+                // Les champs présents dans le corps remplacent les valeurs actuelles, les autres gardent les leurs
+                var update = Newtonsoft.Json.Linq.JObject.Parse(configUpdate.ToString() ?? "{}");
                 _configService.UpdateConfiguration(config =>
                 {
+                    var merged = Newtonsoft.Json.Linq.JObject.FromObject(config);
+                    merged.Merge(update, new Newtonsoft.Json.Linq.JsonMergeSettings
+                    {
+                        MergeArrayHandling = Newtonsoft.Json.Linq.MergeArrayHandling.Replace,
+                        PropertyNameComparison = StringComparison.OrdinalIgnoreCase
+                    });
+                    Newtonsoft.Json.JsonConvert.PopulateObject(merged.ToString(), config,
+                        new Newtonsoft.Json.JsonSerializerSettings { ObjectCreationHandling = Newtonsoft.Json.ObjectCreationHandling.Replace });
                 });
                 
                 return Ok(new { Message = "Configuration mise à jour" });
@@ -169,7 +179,7 @@ namespace AudioLogger.Web.Controllers
                             MaxStreams = (int)(statusData.License.MaxStreams ?? 2),
                             MaxRecordingMinutes = (int)(statusData.License.MaxRecordingMinutes ?? 45),
                             LicenseType = (string)(statusData.License.LicenseType ?? "free"),
-                            ExpiresAt = (object)statusData.License.ExpiresAt
+                            ExpiresAt = (DateTime?)statusData.License.ExpiresAt
                         });
                     }
                 }
