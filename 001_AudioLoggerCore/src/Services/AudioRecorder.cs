@@ -62,7 +62,7 @@ public class AudioRecorder : IDisposable
 
                 // The flag is set only after the source has started. The HTTP loop runs on the
                 // thread pool and checks this flag, but it cannot observe the flag before this
-                // lock is released, because Stop and the timer callbacks take the same lock.
+                // lock is released, because it takes the same lock before its first check.
                 _isRecording = true;
                 UpdateStatus(RecordingState.Recording);
                 
@@ -320,6 +320,9 @@ public class AudioRecorder : IDisposable
 
     private async Task RecordHttpStreamAsync()
     {
+        // Waits until Start, which holds the lock, has set _isRecording.
+        lock (_lock) { }
+
         try
         {
             Log.Information("Démarrage de l'enregistrement HTTP pour {StreamName}", _config.Name);

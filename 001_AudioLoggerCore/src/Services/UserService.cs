@@ -15,6 +15,10 @@ public class UserService : IDisposable
     private readonly string _usersFilePath;
     private FileSystemWatcher? _fileWatcher;
     private List<User> _users = new();
+    /// <summary>
+    /// Held by reloads, saves and every change from its lookup to its save, so a reload cannot
+    /// replace the list in between and drop the change.
+    /// </summary>
     private readonly object _lock = new();
 
     public UserService(string? usersFilePath = null)
@@ -172,32 +176,35 @@ public class UserService : IDisposable
     {
         try
         {
-            // Usernames match without regard to case, and deactivated accounts cannot log in.
-            var user = _users.FirstOrDefault(u => 
-                u.Username.Equals(username, StringComparison.OrdinalIgnoreCase) && u.IsActive);
-            
-            if (user == null)
+            lock (_lock)
             {
-                Log.Warning("Tentative de connexion avec un utilisateur inexistant : {Username}", username);
-                return null;
-            }
-
-            // Vérifier le mot de passe avec BCrypt
-            if (!BCrypt.Net.BCrypt.Verify(password, user.PasswordHash))
-            {
-                Log.Warning("Mot de passe incorrect pour l'utilisateur : {Username}", username);
-                return null;
-            }
-
-            // Mettre à jour la date de dernière connexion
-            user.LastLogin = DateTime.Now;
-            // Every successful login rewrites the users file to record the login time.
-            SaveUsers();
-
-            Log.Information("Utilisateur authentifié avec succès : {Username} (Rôle: {Role})", 
-                username, user.Role);
+                // Usernames match without regard to case, and deactivated accounts cannot log in.
+                var user = _users.FirstOrDefault(u => 
+                    u.Username.Equals(username, StringComparison.OrdinalIgnoreCase) && u.IsActive);
             
-            return user;
+                if (user == null)
+                {
+                    Log.Warning("Tentative de connexion avec un utilisateur inexistant : {Username}", username);
+                    return null;
+                }
+
+                // Vérifier le mot de passe avec BCrypt
+                if (!BCrypt.Net.BCrypt.Verify(password, user.PasswordHash))
+                {
+                    Log.Warning("Mot de passe incorrect pour l'utilisateur : {Username}", username);
+                    return null;
+                }
+
+                // Mettre à jour la date de dernière connexion
+                user.LastLogin = DateTime.Now;
+                // Every successful login rewrites the users file to record the login time.
+                SaveUsers();
+
+                Log.Information("Utilisateur authentifié avec succès : {Username} (Rôle: {Role})", 
+                    username, user.Role);
+            
+                return user;
+            }
         }
         catch (Exception ex)
         {
@@ -240,27 +247,30 @@ public class UserService : IDisposable
     {
         try
         {
-            // The duplicate check includes deactivated users, so a deleted username cannot be
-            // reused.
-            if (_users.Any(u => u.Username.Equals(username, StringComparison.OrdinalIgnoreCase)))
+            lock (_lock)
             {
-                Log.Warning("Tentative de création d'un utilisateur existant : {Username}", username);
-                return false;
+                // The duplicate check includes deactivated users, so a deleted username cannot be
+                // reused.
+                if (_users.Any(u => u.Username.Equals(username, StringComparison.OrdinalIgnoreCase)))
+                {
+                    Log.Warning("Tentative de création d'un utilisateur existant : {Username}", username);
+                    return false;
+                }
+
+                var user = new User
+                {
+                    Username = username,
+                    PasswordHash = BCrypt.Net.BCrypt.HashPassword(password),
+                    Role = role,
+                    IsActive = true
+                };
+
+                _users.Add(user);
+                SaveUsers();
+
+                Log.Information("Utilisateur créé : {Username} (Rôle: {Role})", username, role);
+                return true;
             }
-
-            var user = new User
-            {
-                Username = username,
-                PasswordHash = BCrypt.Net.BCrypt.HashPassword(password),
-                Role = role,
-                IsActive = true
-            };
-
-            _users.Add(user);
-            SaveUsers();
-
-            Log.Information("Utilisateur créé : {Username} (Rôle: {Role})", username, role);
-            return true;
         }
         catch (Exception ex)
         {
@@ -273,19 +283,22 @@ public class UserService : IDisposable
     {
         try
         {
-            var user = _users.FirstOrDefault(u => u.Id == userId);
-            if (user == null)
+            lock (_lock)
             {
-                Log.Warning("Utilisateur introuvable pour changement de mot de passe : {UserId}", userId);
-                return false;
+                var user = _users.FirstOrDefault(u => u.Id == userId);
+                if (user == null)
+                {
+                    Log.Warning("Utilisateur introuvable pour changement de mot de passe : {UserId}", userId);
+                    return false;
+                }
+
+                // Applies to deactivated users too, since the lookup does not filter on IsActive.
+                user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(newPassword);
+                SaveUsers();
+
+                Log.Information("Mot de passe changé pour l'utilisateur : {Username}", user.Username);
+                return true;
             }
-
-            // Applies to deactivated users too, since the lookup does not filter on IsActive.
-            user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(newPassword);
-            SaveUsers();
-
-            Log.Information("Mot de passe changé pour l'utilisateur : {Username}", user.Username);
-            return true;
         }
         catch (Exception ex)
         {
@@ -298,19 +311,22 @@ public class UserService : IDisposable
     {
         try
         {
-            var user = _users.FirstOrDefault(u => u.Id == userId);
-            if (user == null)
+            lock (_lock)
             {
-                Log.Warning("Utilisateur introuvable pour suppression : {UserId}", userId);
-                return false;
+                var user = _users.FirstOrDefault(u => u.Id == userId);
+                if (user == null)
+                {
+                    Log.Warning("Utilisateur introuvable pour suppression : {UserId}", userId);
+                    return false;
+                }
+
+                // Marquer comme inactif au lieu de supprimer (pour l'audit)
+                user.IsActive = false;
+                SaveUsers();
+
+                Log.Information("Utilisateur désactivé : {Username}", user.Username);
+                return true;
             }
-
-            // Marquer comme inactif au lieu de supprimer (pour l'audit)
-            user.IsActive = false;
-            SaveUsers();
-
-            Log.Information("Utilisateur désactivé : {Username}", user.Username);
-            return true;
         }
         catch (Exception ex)
         {
@@ -323,18 +339,21 @@ public class UserService : IDisposable
     {
         try
         {
-            var user = _users.FirstOrDefault(u => u.Id == userId);
-            if (user == null)
+            lock (_lock)
             {
-                Log.Warning("Utilisateur introuvable pour changement de rôle : {UserId}", userId);
-                return false;
+                var user = _users.FirstOrDefault(u => u.Id == userId);
+                if (user == null)
+                {
+                    Log.Warning("Utilisateur introuvable pour changement de rôle : {UserId}", userId);
+                    return false;
+                }
+
+                user.Role = newRole;
+                SaveUsers();
+
+                Log.Information("Rôle changé pour l'utilisateur {Username} : {NewRole}", user.Username, newRole);
+                return true;
             }
-
-            user.Role = newRole;
-            SaveUsers();
-
-            Log.Information("Rôle changé pour l'utilisateur {Username} : {NewRole}", user.Username, newRole);
-            return true;
         }
         catch (Exception ex)
         {
