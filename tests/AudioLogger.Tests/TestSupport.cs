@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
+using AudioLogger.Core.Models;
 using AudioLogger.Core.Services;
 using AudioLogger.Web.Services;
 using Microsoft.AspNetCore.Hosting;
@@ -53,11 +54,11 @@ public static class TestFiles
     }
 
     /// <summary>A status.json as StatusSyncService writes it, with the given states.</summary>
-    public static void WriteStatus(string path, params (string Id, int StateValue)[] statuses)
+    public static void WriteStatus(string path, DateTime? expiresAt, params (string Id, RecordingState State)[] statuses)
     {
-        var items = statuses.Select(s => new { StreamId = s.Id, StreamName = s.Id, State = "", s.StateValue });
-        var data = new { Timestamp = DateTime.Now, License = new { IsLicensed = false, MaxStreams = 2, MaxRecordingMinutes = 45, LicenseType = "free", ExpiresAt = (DateTime?)null }, Statuses = items };
-        File.WriteAllText(path, JsonSerializer.Serialize(data));
+        var items = statuses.Select(s => new { StreamId = s.Id, StreamName = s.Id, State = s.State.ToString(), StateValue = (int)s.State });
+        var license = new LicenseStatusInfo { MaxStreams = 2, MaxRecordingMinutes = 45, ExpiresAt = expiresAt };
+        File.WriteAllText(path, JsonSerializer.Serialize(new { Timestamp = DateTime.Now, License = license, Statuses = items }));
     }
 }
 
@@ -158,4 +159,62 @@ public sealed class LoopbackServer : IDisposable
     });
 
     public void Dispose() => _listener.Close();
+}
+
+/// <summary>
+/// The recorder host's services, created as MainWindow.InitializeServices creates them, on the
+/// shared files of <see cref="Dir"/>; its licence server refuses every key.
+/// </summary>
+public sealed class RecorderHost : IDisposable
+{
+    public string Dir { get; }
+    public string ConfigFile => Path.Combine(Dir, "config.json");
+    public LoopbackServer LicenseServer { get; } = LoopbackServer.Json("""{"status":"invalid","reason":"not_found"}""");
+    public ConfigurationService Config { get; }
+    public LicenseService License { get; }
+    public AudioRecordingService Recording { get; }
+    public StatusSyncService StatusSync { get; }
+    public CommandQueueService Commands { get; }
+    public ConfigWatcherService ConfigWatcher { get; }
+    public UserService Users { get; }
+
+    public RecorderHost(string? dir = null)
+    {
+        Dir = dir ?? TestFiles.NewDir();
+        if (!File.Exists(ConfigFile)) TestFiles.WriteConfig(Dir);
+        // As the web server is told by --status-file and --commands-file.
+        StatusSyncService.SetStatusFilePath(Path.Combine(Dir, "status.json"));
+        CommandQueueService.SetCommandsFilePath(Path.Combine(Dir, "commands.json"));
+
+        Config = new ConfigurationService(ConfigFile);
+        License = new LicenseService(LicenseServer.Url, Path.Combine(Dir, "license.json"));
+        Recording = new AudioRecordingService(Config, License);
+        StatusSync = new StatusSyncService(Recording, Path.Combine(Dir, "status.json"), License);
+        Commands = new CommandQueueService(Recording, Path.Combine(Dir, "commands.json"));
+        ConfigWatcher = new ConfigWatcherService(Config, ConfigFile);
+        Users = new UserService(Path.Combine(Dir, "users.json"));
+    }
+
+    public AudioStreamConfig AddRadio(string name, string url)
+    {
+        var stream = new AudioStreamConfig
+        {
+            Name = name,
+            SourceType = AudioSourceType.Icecast,
+            SourceUrl = url,
+            OutputDirectory = Path.Combine(Dir, "rec", name)
+        };
+        Config.AddAudioStream(stream);
+        return stream;
+    }
+
+    public void Dispose()
+    {
+        Recording.StopAll();
+        Commands.Dispose();
+        StatusSync.Dispose();
+        ConfigWatcher.Dispose();
+        Users.Dispose();
+        LicenseServer.Dispose();
+    }
 }
