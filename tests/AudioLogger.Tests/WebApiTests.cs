@@ -246,6 +246,16 @@ public class WebApiTests
     }
 
     [Fact]
+    public async Task W8_DashboardPageAtRoot()
+    {
+        using var app = new WebApp();
+        var page = await app.CreateClient().GetAsync("/");
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        Assert.Equal("text/html", page.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("/api/auth/login", await page.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task W9_SwaggerUiAndDocument()
     {
         using var app = new WebApp();
