@@ -28,6 +28,8 @@ namespace AudioLogger.GUI
         private LicenseService _licenseService;
         private System.Threading.Timer? _updateTimer;
         private Process? _webServerProcess;
+        private bool _exiting;
+        private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
         public MainWindow()
         {
@@ -165,6 +167,12 @@ namespace AudioLogger.GUI
             TxtWsPort.Text = config.WebSocket.Port.ToString();
             ChkAutoCleanup.IsChecked = config.AppSettings.EnableAutoCleanup;
             ChkAutoStartWebServer.IsChecked = config.AppSettings.AutoStartWebServer;
+
+            // « Démarrer avec Windows » : le programme est-il dans la clé Run de l'utilisateur ?
+            using (var runKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RunKeyPath))
+            {
+                ChkAutoStart.IsChecked = runKey?.GetValue("AudioLogger") != null;
+            }
             
             RefreshStreamsList();
         }
@@ -420,7 +428,7 @@ namespace AudioLogger.GUI
 
         private void Settings_Click(object sender, RoutedEventArgs e)
         {
-            // Les paramètres sont déjà accessibles via l'onglet Settings
+            MainTabControl.SelectedIndex = 2; // Onglet Paramètres
         }
 
         private void OpenDashboard_Click(object sender, RoutedEventArgs e)
@@ -453,6 +461,18 @@ namespace AudioLogger.GUI
                 config.AppSettings.EnableAutoCleanup = ChkAutoCleanup.IsChecked ?? true;
                 config.AppSettings.AutoStartWebServer = ChkAutoStartWebServer.IsChecked ?? false;
             });
+
+            using (var runKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RunKeyPath))
+            {
+                if (ChkAutoStart.IsChecked == true)
+                {
+                    runKey.SetValue("AudioLogger", $"\"{Environment.ProcessPath}\"");
+                }
+                else
+                {
+                    runKey.DeleteValue("AudioLogger", false);
+                }
+            }
 
             MessageBox.Show("Configuration sauvegardée", "Succès", MessageBoxButton.OK, MessageBoxImage.Information);
             StatusText.Text = "Configuration sauvegardée";
@@ -694,6 +714,7 @@ namespace AudioLogger.GUI
 
         private void CleanupAndExit()
         {
+            _exiting = true;
             try
             {
                 // Arrêter le serveur Web si actif
@@ -746,6 +767,19 @@ namespace AudioLogger.GUI
                 LogsTextBox.AppendText($"{DateTime.Now:HH:mm:ss} - {message}\n");
                 LogsTextBox.ScrollToEnd();
             });
+        }
+
+        /// <summary>
+        /// Closing the window hides it to the tray; "Afficher" in the tray menu brings it back.
+        /// </summary>
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            if (!_exiting)
+            {
+                e.Cancel = true;
+                Hide();
+            }
+            base.OnClosing(e);
         }
 
         /// <summary>

@@ -24,8 +24,7 @@ namespace AudioLogger.GUI
 
         /// <summary>
         /// Devices are listed before LoadStreamData runs, so the device list is already filled when
-        /// the form is populated. LoadStreamData never selects a saved DeviceName, so the device
-        /// combo stays on its first entry.
+        /// the form is populated and the saved DeviceName can be selected in it.
         /// </summary>
         public StreamEditorWindow(ConfigurationService configService, AudioStreamConfig? stream = null)
         {
@@ -239,12 +238,21 @@ namespace AudioLogger.GUI
         private void LoadStreamData(AudioStreamConfig stream)
         {
             TxtName.Text = stream.Name;
-            // This assumes the AudioSourceType values match the order of the ComboBoxItems in the
-            // XAML (0 = sound card, 1 = HTTP). Reordering either one breaks the mapping in both
-            // directions. The same holds for Format against the MP3/WAV items.
-            CmbSourceType.SelectedIndex = (int)stream.SourceType;
+            // Item 0 is the sound card; item 1 (HTTP) serves both Icecast and DirectUrl.
+            CmbSourceType.SelectedIndex = stream.SourceType == AudioSourceType.SoundCard ? 0 : 1;
             TxtSourceUrl.Text = stream.SourceUrl;
-            CmbFormat.SelectedIndex = (int)stream.Format;
+            // A saved device missing from this machine's list is added, so saving keeps it.
+            if (!string.IsNullOrEmpty(stream.DeviceName))
+            {
+                if (!CmbDeviceName.Items.Contains(stream.DeviceName))
+                {
+                    CmbDeviceName.Items.Add(stream.DeviceName);
+                }
+                CmbDeviceName.SelectedItem = stream.DeviceName;
+            }
+            // The items are MP3 and WAV; another format (AAC, set through the API) selects none
+            // and is kept on save.
+            CmbFormat.SelectedIndex = stream.Format switch { AudioFormat.MP3 => 0, AudioFormat.WAV => 1, _ => -1 };
             TxtBitrate.Text = stream.Bitrate.ToString();
             TxtDuration.Text = stream.RecordingDurationMinutes.ToString();
             TxtOutputDir.Text = stream.OutputDirectory;
@@ -301,12 +309,12 @@ namespace AudioLogger.GUI
             // shows the edits even before UpdateAudioStream runs.
             var stream = _existingStream ?? new AudioStreamConfig();
             stream.Name = TxtName.Text;
-            // The selected index is cast straight to the enum. If nothing is selected, -1 becomes
-            // an undefined enum value.
-            stream.SourceType = (AudioSourceType)CmbSourceType.SelectedIndex;
+            // The HTTP item keeps a DirectUrl stream as it was; any other network stream is Icecast.
+            stream.SourceType = CmbSourceType.SelectedIndex == 0 ? AudioSourceType.SoundCard
+                : stream.SourceType == AudioSourceType.DirectUrl ? AudioSourceType.DirectUrl : AudioSourceType.Icecast;
             stream.SourceUrl = TxtSourceUrl.Text;
             stream.DeviceName = CmbDeviceName.SelectedItem?.ToString();
-            stream.Format = (AudioFormat)CmbFormat.SelectedIndex;
+            stream.Format = CmbFormat.SelectedIndex switch { 0 => AudioFormat.MP3, 1 => AudioFormat.WAV, _ => stream.Format };
             // Input that fails to parse falls back to 128 kbps and 60 minutes. Values that do
             // parse, including zero or negative ones, are stored as they are.
             stream.Bitrate = int.TryParse(TxtBitrate.Text, out int bitrate) ? bitrate : 128;
