@@ -15,6 +15,8 @@ public class CoreTests
         using var radio = LoopbackServer.Radio();
         using var host = new RecorderHost();
         var stream = host.AddRadio("Radio", radio.Url);
+        var completed = new ConcurrentQueue<RecordingSession>();
+        host.Recording.RecordingCompleted += (_, session) => completed.Enqueue(session);
 
         Assert.True(host.Recording.StartStream(stream.Id));
         await TestFiles.WaitUntil(() => Recordings(stream).Any(f => new FileInfo(f).Length > 20000));
@@ -29,6 +31,31 @@ public class CoreTests
         await Task.Delay(300);
         Assert.Equal(length, new FileInfo(file).Length);
         Assert.Equal(RecordingState.Stopped, host.Recording.GetStreamStatus(stream.Id)!.State);
+        // The file cut short by the stop is reported, once.
+        await TestFiles.WaitUntil(() => !completed.IsEmpty);
+        var session = Assert.Single(completed);
+        Assert.Equal((file, length), (session.FilePath, session.FileSizeBytes));
+    }
+
+    [Fact]
+    public async Task C1_ServerSilentPastTheClientTimeout_Reconnects()
+    {
+        var connections = 0;
+        using var radio = new LoopbackServer(async context =>
+        {
+            // The first connection sends no headers for longer than the recorder's 30 s timeout.
+            if (Interlocked.Increment(ref connections) == 1) await Task.Delay(TimeSpan.FromSeconds(40));
+            context.Response.ContentType = "audio/mpeg";
+            await context.Response.OutputStream.WriteAsync(new byte[3000]);
+        });
+        using var host = new RecorderHost();
+        var stream = host.AddRadio("Radio", radio.Url);
+        stream.ReconnectDelaySeconds = 1;
+        host.Config.UpdateAudioStream(stream);
+
+        Assert.True(host.Recording.StartStream(stream.Id));
+        await TestFiles.WaitUntil(() => Recordings(stream).Length > 0, 45);
+        Assert.True(connections >= 2);
     }
 
     [Fact]
@@ -84,6 +111,33 @@ public class CoreTests
         Assert.False(host.Recording.StartStream(stream.Id));
         Assert.True(host.Recording.StopStream(stream.Id));
         Assert.False(host.Recording.StopStream(stream.Id));
+    }
+
+    [Fact]
+    public void C2_SoundCardThatCannotOpen_FailedStartFreesItsSlot_StopThenDisposeReportsItsFileOnce()
+    {
+        using var radio = LoopbackServer.Radio();
+        using var host = new RecorderHost();
+        // No such device (and no sound system here): the capture fails to open after the WAV file is created.
+        var card = new AudioStreamConfig { Name = "Carte", SourceType = AudioSourceType.SoundCard, Format = AudioFormat.WAV,
+            DeviceName = "[MME] Absente (Device 99)", OutputDirectory = Path.Combine(host.Dir, "rec", "Carte") };
+        host.Config.AddAudioStream(card);
+        var completed = new ConcurrentQueue<RecordingSession>();
+        host.Recording.RecordingCompleted += (_, session) => completed.Enqueue(session);
+
+        Assert.False(host.Recording.StartStream(card.Id));
+        Assert.Equal(RecordingState.Error, host.Recording.GetStreamStatus(card.Id)!.State);
+        var radios = new[] { "A", "B" }.Select(n => host.AddRadio(n, radio.Url)).ToArray();
+        Assert.True(host.Recording.StartStream(radios[0].Id));
+        Assert.True(host.Recording.StartStream(radios[1].Id));
+        Assert.Single(completed);
+
+        // As StopStream does: Stop, then Dispose.
+        var recorder = new AudioRecorder(card, host.Recording, host.Config, host.License);
+        recorder.Start();
+        recorder.Stop();
+        recorder.Dispose();
+        Assert.Equal(2, completed.Count);
     }
 
     [Fact]
@@ -200,6 +254,33 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task C6_BatchLongerThanATick_RunsOnce_CommandsQueuedMeanwhileRunAfterIt()
+    {
+        using var radio = LoopbackServer.Radio();
+        using var host = new RecorderHost();
+        var streams = new[] { "A", "B", "C" }.Select(n => host.AddRadio(n, radio.Url)).ToArray();
+        var (a, c) = (streams[0].Id, streams[2].Id);
+        Assert.True(host.Recording.StartStream(a));
+        Assert.True(host.Recording.StartStream(streams[1].Id));
+        var refusals = 0;
+        // As the window's message box does, the handler holds the batch until it is answered.
+        host.Recording.ErrorOccurred += (_, e) =>
+        {
+            if (e.streamId == c) { Interlocked.Increment(ref refusals); Thread.Sleep(2500); }
+        };
+        var stoppedA = false;
+        host.Recording.StatusChanged += (_, s) => stoppedA |= s.StreamId == a && s.State == RecordingState.Stopped;
+
+        CommandQueueService.QueueCommand("start", c);
+        CommandQueueService.QueueCommand("stop", a);
+        await TestFiles.WaitUntil(() => refusals > 0);
+        CommandQueueService.QueueCommand("start", a);
+
+        await TestFiles.WaitUntil(() => stoppedA && host.Recording.GetStreamStatus(a)!.State == RecordingState.Recording);
+        Assert.Equal(1, refusals);
+    }
+
+    [Fact]
     public async Task C6_ConfigAndUsersReloadWhenAnotherProcessChangesTheirFiles()
     {
         using var host = new RecorderHost();
@@ -233,6 +314,31 @@ public class CoreTests
         var listed = Assert.Single(users.GetAllUsers());
         Assert.Equal("admin", listed.Username);
         Assert.Equal(string.Empty, listed.PasswordHash);
+    }
+
+    [Fact]
+    public void Users_UnreadableFileNeitherOverwrittenNorDropped_UnwritableFileFailsTheChange()
+    {
+        var path = Path.Combine(TestFiles.NewDir(), "users.json");
+        const string cutShort = "[ { \"Username\": \"carol\", ";
+        File.WriteAllText(path, cutShort);
+        using (var broken = new UserService(path))
+        {
+            Assert.Null(broken.GetUserByUsername("admin"));
+        }
+        Assert.Equal(cutShort, File.ReadAllText(path));
+
+        File.Delete(path);
+        using var users = new UserService(path);
+        var admin = users.GetUserByUsername("admin")!;
+        using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.False(users.CreateUser("dave", "dave1234", UserRole.User));
+            Assert.False(users.ChangePassword(admin.Id, "new12345"));
+            users.ReloadUsers();
+            Assert.NotNull(users.GetUserByUsername("admin"));
+        }
+        Assert.DoesNotContain("dave", File.ReadAllText(path));
     }
 
     [Fact]

@@ -25,6 +25,11 @@ public class AudioRecorder : IDisposable
     private readonly ConfigurationService _configService;
     private readonly LicenseService _licenseService;
     private readonly object _lock = new object();
+    /// <summary>
+    /// Held while a buffer is written and while a writer is closed or swapped, so the capture
+    /// thread never writes to a writer that rotation or Stop is disposing. Only taken after _lock.
+    /// </summary>
+    private readonly object _writerLock = new object();
 
     public AudioRecorder(AudioStreamConfig config, AudioRecordingService service, 
         ConfigurationService configService, LicenseService licenseService)
@@ -131,6 +136,10 @@ public class AudioRecorder : IDisposable
         catch (Exception ex)
         {
             Log.Error(ex, "Erreur lors du démarrage de l'enregistrement depuis la carte son");
+            // The capture already created and wired is released, so a new attempt makes its own.
+            var capture = _waveIn;
+            _waveIn = null;
+            capture?.Dispose();
             throw;
         }
     }
@@ -446,9 +455,16 @@ public class AudioRecorder : IDisposable
                         break;
                     }
                 }
-                catch (OperationCanceledException)
+                // Only a stop clears the flag; the client's 30-second timeout also ends in an
+                // OperationCanceledException and goes to the reconnect branch below.
+                catch (OperationCanceledException) when (!_isRecording)
                 {
                     Log.Information("⏸️ Enregistrement annulé par l'utilisateur pour {StreamName}", _config.Name);
+                    // The file in progress, already closed by its using block, is reported as completed.
+                    if (currentFile != null)
+                    {
+                        NotifyRecordingCompleted(currentFile, new FileInfo(currentFile).Length);
+                    }
                     break;
                 }
                 catch (Exception ex) when (_isRecording)
@@ -465,8 +481,7 @@ public class AudioRecorder : IDisposable
                     break;
                 }
                 
-                // If a cancel happens mid-file, the file closed by the using block is never
-                // reported, because control jumps straight to the catch.
+                // A stop that cancels a read mid-file reports the file from the catch above.
                 currentFile = null;
             }
             
@@ -520,16 +535,23 @@ public class AudioRecorder : IDisposable
     {
         if (e.BytesRecorded > 0)
         {
-            if (_waveWriter != null)
+            // The status goes out once the lock is released: its handlers may wait for the UI
+            // thread, which can itself be in Stop waiting for this lock.
+            long? length = null;
+            lock (_writerLock)
             {
-                _waveWriter.Write(e.Buffer, 0, e.BytesRecorded);
-                UpdateStreamStatus(_waveWriter.Length);
+                if (_waveWriter != null)
+                {
+                    _waveWriter.Write(e.Buffer, 0, e.BytesRecorded);
+                    length = _waveWriter.Length;
+                }
+                else if (_mp3Writer != null)
+                {
+                    _mp3Writer.Write(e.Buffer, 0, e.BytesRecorded);
+                    length = _mp3Writer.Length;
+                }
             }
-            else if (_mp3Writer != null)
-            {
-                _mp3Writer.Write(e.Buffer, 0, e.BytesRecorded);
-                UpdateStreamStatus(_mp3Writer.Length);
-            }
+            if (length.HasValue) UpdateStreamStatus(length.Value);
         }
     }
 
@@ -706,6 +728,8 @@ public class AudioRecorder : IDisposable
                 // Petite pause pour laisser le système de fichiers finaliser l'écriture
                 System.Threading.Thread.Sleep(100);
                 CompleteCurrentRecording();
+                // Dispose after Stop, or a second Stop, then finds no file left to report.
+                _currentFilePath = null;
             }
         }
         catch (Exception ex)
@@ -810,10 +834,12 @@ public class AudioRecorder : IDisposable
             if (_isRecording && _config.SourceType == AudioSourceType.SoundCard)
             {
                 Log.Information("Rotation du fichier pour {StreamName}", _config.Name);
-                // This runs under _lock while DataAvailable may still be writing on the capture
-                // thread without that lock. The writer swap inside StartNewRecordingFile is not
-                // synchronized with OnDataAvailable.
-                StartNewRecordingFile();
+                // The capture thread waits on _writerLock in OnDataAvailable until the new
+                // writer is in place, so no buffer goes to a closed writer.
+                lock (_writerLock)
+                {
+                    StartNewRecordingFile();
+                }
             }
         }
     }
@@ -1062,7 +1088,10 @@ public class AudioRecorder : IDisposable
             }
             
             // Fermer le fichier en cours
-            CloseCurrentFile();
+            lock (_writerLock)
+            {
+                CloseCurrentFile();
+            }
             
             Log.Information("✓ Flux arrêté complètement : {StreamName}", _config.Name);
         }

@@ -127,8 +127,8 @@ public class AudioRecordingService : IDisposable
             }
 
             var recorder = new AudioRecorder(config, this, _configService, _licenseService);
-            // The recorder is registered before Start, so if Start throws, the entry stays in the
-            // dictionary and still counts toward the limit.
+            // The recorder is registered before Start. Start logs a failure and sets the Error
+            // status instead of throwing; the entry is then removed below and frees its slot.
             _recorders[streamId] = recorder;
 
             var status = new AudioStreamStatus
@@ -141,6 +141,13 @@ public class AudioRecordingService : IDisposable
             _statuses[streamId] = status;
 
             recorder.Start();
+
+            if (GetStreamStatus(streamId)?.State == RecordingState.Error)
+            {
+                _recorders.TryRemove(streamId, out _);
+                recorder.Dispose();
+                return false;
+            }
             
             Log.Information("Flux démarré : {StreamName} ({StreamId})", config.Name, streamId);
             OnStatusChanged(status);

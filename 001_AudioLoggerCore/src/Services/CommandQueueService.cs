@@ -12,9 +12,10 @@ public class CommandQueueService : IDisposable
     private readonly AudioRecordingService _recordingService;
     /// <summary>
     /// The timer callback can start again before the previous run has finished, for example while
-    /// StopAll is waiting.
+    /// StopAll is waiting; _isProcessing makes such a tick return at once.
     /// </summary>
     private readonly System.Threading.Timer _processTimer;
+    private int _isProcessing;
     private bool _disposed = false;
 
     public CommandQueueService(AudioRecordingService recordingService, string commandsFilePath = "commands.json")
@@ -33,6 +34,9 @@ public class CommandQueueService : IDisposable
     /// </summary>
     private void ProcessCommands(object? state)
     {
+        // One batch at a time: a tick during a batch longer than a second returns at once.
+        if (Interlocked.Exchange(ref _isProcessing, 1) == 1) return;
+
         try
         {
             // The file doubles as the queue: it is present only while commands are waiting.
@@ -45,9 +49,11 @@ public class CommandQueueService : IDisposable
             // Attendre un peu pour s'assurer que le fichier est complètement écrit
             Thread.Sleep(100);
 
-            var json = File.ReadAllText(_commandsFilePath);
-            // The whole file is one batch. It is deleted after all commands run, so a command
-            // added by QueueCommand during the run is lost with it.
+            // The whole file is one batch. It is moved aside before it is read, so a command added
+            // by QueueCommand during the run goes into a new file, read on a later tick.
+            var batchPath = _commandsFilePath + ".processing";
+            File.Move(_commandsFilePath, batchPath, true);
+            var json = File.ReadAllText(batchPath);
             var commandData = JsonConvert.DeserializeObject<CommandData>(json);
 
             if (commandData?.Commands == null || commandData.Commands.Count == 0)
@@ -102,7 +108,7 @@ public class CommandQueueService : IDisposable
             // Supprimer le fichier de commandes après traitement
             try
             {
-                File.Delete(_commandsFilePath);
+                File.Delete(batchPath);
                 Log.Debug("Fichier de commandes supprimé");
             }
             catch (Exception ex)
@@ -113,6 +119,10 @@ public class CommandQueueService : IDisposable
         catch (Exception ex)
         {
             Log.Error(ex, "Erreur lors du traitement des commandes");
+        }
+        finally
+        {
+            Volatile.Write(ref _isProcessing, 0);
         }
     }
 

@@ -25,13 +25,13 @@ public class UserService : IDisposable
     {
         // With no path given, the file sits next to the executable, not in the working directory.
         _usersFilePath = usersFilePath ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.json");
-        LoadUsers();
+        var loaded = LoadUsers();
         
         // Créer un utilisateur admin par défaut si aucun utilisateur n'existe
-        if (!_users.Any())
+        if (loaded && !_users.Any())
         {
-            // Runs only when loading left the list empty, which includes a missing file or one
-            // that failed to parse.
+            // Runs only for a missing file or an empty list. A file that failed to read or parse
+            // is left as it is, so its accounts are not overwritten by the defaults.
             CreateDefaultAdminUser();
         }
 
@@ -88,10 +88,9 @@ public class UserService : IDisposable
     }
 
     /// <summary>
-    /// On any read or parse error the list is replaced by an empty one rather than keeping the
-    /// previous users.
+    /// On any read or parse error the previous users are kept and false is returned.
     /// </summary>
-    private void LoadUsers()
+    private bool LoadUsers()
     {
         try
         {
@@ -109,15 +108,16 @@ public class UserService : IDisposable
                 Log.Information("Aucun fichier utilisateurs trouvé, création d'un nouveau fichier");
                 _users = new List<User>();
             }
+            return true;
         }
         catch (Exception ex)
         {
             Log.Error(ex, "Erreur lors du chargement des utilisateurs");
-            _users = new List<User>();
+            return false;
         }
     }
 
-    private void SaveUsers()
+    private bool SaveUsers()
     {
         try
         {
@@ -125,15 +125,17 @@ public class UserService : IDisposable
             lock (_lock)
             {
                 var json = JsonConvert.SerializeObject(_users, Formatting.Indented);
-                // Overwrites the whole file; a failure is only logged, so callers still report
-                // success with the change held in memory only.
+                // Overwrites the whole file; a failure is logged and returned, so a change that
+                // was not written is reported as failed (it stays in memory only).
                 File.WriteAllText(_usersFilePath, json);
                 Log.Information("Utilisateurs sauvegardés dans {FilePath}", _usersFilePath);
             }
+            return true;
         }
         catch (Exception ex)
         {
             Log.Error(ex, "Erreur lors de la sauvegarde des utilisateurs");
+            return false;
         }
     }
 
@@ -266,7 +268,7 @@ public class UserService : IDisposable
                 };
 
                 _users.Add(user);
-                SaveUsers();
+                if (!SaveUsers()) return false;
 
                 Log.Information("Utilisateur créé : {Username} (Rôle: {Role})", username, role);
                 return true;
@@ -294,7 +296,7 @@ public class UserService : IDisposable
 
                 // Applies to deactivated users too, since the lookup does not filter on IsActive.
                 user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(newPassword);
-                SaveUsers();
+                if (!SaveUsers()) return false;
 
                 Log.Information("Mot de passe changé pour l'utilisateur : {Username}", user.Username);
                 return true;
@@ -322,7 +324,7 @@ public class UserService : IDisposable
 
                 // Marquer comme inactif au lieu de supprimer (pour l'audit)
                 user.IsActive = false;
-                SaveUsers();
+                if (!SaveUsers()) return false;
 
                 Log.Information("Utilisateur désactivé : {Username}", user.Username);
                 return true;
@@ -349,7 +351,7 @@ public class UserService : IDisposable
                 }
 
                 user.Role = newRole;
-                SaveUsers();
+                if (!SaveUsers()) return false;
 
                 Log.Information("Rôle changé pour l'utilisateur {Username} : {NewRole}", user.Username, newRole);
                 return true;
