@@ -96,7 +96,10 @@ class Program
         });
 
         // Configurer JWT
-        var jwtKey = "JWT_SIGNING_KEY_PLACEHOLDER_CHANGE_ME_0123456789";
+        // Clé de signature tirée au hasard à chaque démarrage, jamais écrite dans le code ;
+        // AuthController signe avec la même clé, lue dans la configuration
+        var jwtKey = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(64));
+        builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?> { ["Jwt:Key"] = jwtKey });
         builder.Services.AddAuthentication("Bearer")
             .AddJwtBearer(options =>
             {
@@ -110,6 +113,16 @@ class Program
                     ValidAudience = "AudioLoggerClient",
                     IssuerSigningKey = new Microsoft.IdentityModel.Tokens.SymmetricSecurityKey(
                         System.Text.Encoding.UTF8.GetBytes(jwtKey))
+                };
+                // HTML5 Audio ne peut pas envoyer d'en-tête : le lecteur passe son jeton dans l'URL de l'enregistrement
+                options.Events = new Microsoft.AspNetCore.Authentication.JwtBearer.JwtBearerEvents
+                {
+                    OnMessageReceived = context =>
+                    {
+                        if (context.Request.Path.StartsWithSegments("/api/recordings"))
+                            context.Token = context.Request.Query["access_token"];
+                        return Task.CompletedTask;
+                    }
                 };
             });
 

@@ -37,6 +37,12 @@ public class WebApiTests
 
         var wrong = await app.CreateClient().PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "wrong" });
         Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+
+        // Each start signs with its own key: a token from another start is refused.
+        using var restarted = new WebApp();
+        var stale = restarted.CreateClient();
+        stale.DefaultRequestHeaders.Authorization = admin.DefaultRequestHeaders.Authorization;
+        Assert.Equal(HttpStatusCode.Unauthorized, (await stale.GetAsync("/api/streams")).StatusCode);
     }
 
     [Fact]
@@ -155,7 +161,10 @@ public class WebApiTests
         var tomorrow = DateTime.Now.AddDays(1).ToString("yyyy-MM-dd");
         Assert.Equal(0, (await admin.GetFromJsonAsync<JsonElement>($"/api/recordings?startDate={tomorrow}")).GetArrayLength());
 
-        var request = new HttpRequestMessage(HttpMethod.Get, $"/api/recordings/{a.Id}/a1.mp3");
+        // The player passes its token in the URL; without one the file is refused.
+        var token = admin.DefaultRequestHeaders.Authorization!.Parameter;
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync($"/api/recordings/{a.Id}/a1.mp3")).StatusCode);
+        var request = new HttpRequestMessage(HttpMethod.Get, $"/api/recordings/{a.Id}/a1.mp3?access_token={token}");
         request.Headers.Range = new RangeHeaderValue(10, 19);
         var ranged = await app.CreateClient().SendAsync(request);
         Assert.Equal(HttpStatusCode.PartialContent, ranged.StatusCode);
@@ -170,7 +179,7 @@ public class WebApiTests
         Assert.Equal(HttpStatusCode.Forbidden, (await user.DeleteAsync($"/api/recordings/{a.Id}/a1.mp3")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/recordings/{a.Id}/a1.mp3")).StatusCode);
         Assert.False(File.Exists(Path.Combine(a.OutputDirectory, "a1.mp3")));
-        Assert.Equal(HttpStatusCode.NotFound, (await app.CreateClient().GetAsync($"/api/recordings/{a.Id}/a1.mp3")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/api/recordings/{a.Id}/a1.mp3")).StatusCode);
     }
 
     [Fact]

@@ -14,11 +14,13 @@ namespace AudioLogger.Web.Controllers;
 public class AuthController : ControllerBase
 {
     private readonly UserService _userService;
-    private readonly string _jwtKey = "JWT_SIGNING_KEY_PLACEHOLDER_CHANGE_ME_0123456789";
+    private readonly string _jwtKey;
 
-    public AuthController(UserService userService)
+    public AuthController(UserService userService, IConfiguration configuration)
     {
         _userService = userService;
+        // La clé tirée par Program.cs au démarrage, qui sert aussi à valider les jetons
+        _jwtKey = configuration["Jwt:Key"]!;
     }
 
     [HttpPost("login")]

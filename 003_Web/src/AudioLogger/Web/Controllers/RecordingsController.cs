@@ -59,7 +59,7 @@ public class RecordingsController : ControllerBase
     }
 
     [HttpGet("{streamId}/{fileName}")]
-    [AllowAnonymous]  // ✅ Autorise l'accès sans JWT (car HTML5 Audio ne peut pas envoyer de token)
+    // JWT requis comme partout ; HTML5 Audio, qui ne peut pas envoyer d'en-tête, le passe en ?access_token=
     public IActionResult GetFile(string streamId, string fileName)
     {
         var stream = _configService.GetAudioStream(streamId);
@@ -116,7 +116,9 @@ public class RecordingsController : ControllerBase
         {
             if (Directory.Exists(stream.OutputDirectory))
             {
-                var files = Directory.GetFiles(stream.OutputDirectory, "*.*", SearchOption.AllDirectories);
+                // Seuls les fichiers audio comptent, comme dans la liste des enregistrements
+                var files = Directory.GetFiles(stream.OutputDirectory, "*.*", SearchOption.AllDirectories)
+                    .Where(f => new[] { ".mp3", ".wav", ".aac" }.Contains(Path.GetExtension(f).ToLower())).ToArray();
                 totalFiles += files.Length;
                 totalSize += files.Sum(f => new FileInfo(f).Length);
             }

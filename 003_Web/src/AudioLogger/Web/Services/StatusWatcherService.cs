@@ -28,6 +28,8 @@ public class StatusWatcherService : IHostedService, IDisposable
             var statusPath = StatusSyncService.GetStatusFilePath() ?? "status.json";
             var statusDir = Path.GetDirectoryName(Path.GetFullPath(statusPath)) ?? Environment.CurrentDirectory;
             var statusFileName = Path.GetFileName(statusPath);
+            // Le watcher exige que le dossier existe, l'hôte des enregistreurs ne l'a peut-être pas encore créé
+            Directory.CreateDirectory(statusDir);
 
             _statusWatcher = new FileSystemWatcher(statusDir, statusFileName)
             {
