@@ -588,7 +588,7 @@ namespace AudioLogger.GUI
         {
             // Uses the Windows Forms dialog, since WPF on .NET 8 has no folder picker of its own.
             // It starts in the current base path.
-            var folderDialog = new System.Windows.Forms.FolderBrowserDialog
+            using var folderDialog = new System.Windows.Forms.FolderBrowserDialog
             {
                 Description = "Sélectionner le dossier de base pour les enregistrements",
                 SelectedPath = TxtBasePath.Text
@@ -678,13 +678,14 @@ namespace AudioLogger.GUI
         {
             try
             {
-                // Kill(true) also ends child processes. If the process already exited on its own,
-                // only the button state is reset.
+                // Kill(true) also ends child processes. A process that already exited on its own
+                // is not killed; either way its handle is released.
                 if (_webServerProcess != null && !_webServerProcess.HasExited)
                 {
                     _webServerProcess.Kill(true);
-                    _webServerProcess = null;
                 }
+                _webServerProcess?.Dispose();
+                _webServerProcess = null;
 
                 BtnStartServer.IsEnabled = true;
                 BtnStopServer.IsEnabled = false;

@@ -96,7 +96,7 @@ namespace AudioLogger.GUI
                 // === WASAPI Shared Mode ===
                 try
                 {
-                    var enumerator = new MMDeviceEnumerator();
+                    using var enumerator = new MMDeviceEnumerator();
                     var wasapiDevices = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
                     // The active-only list is used just for the count in the log. The combo is
                     // filled from the All list, so disabled or unplugged endpoints appear too.
@@ -120,6 +120,10 @@ namespace AudioLogger.GUI
                         catch (Exception subEx)
                         {
                             Log.Warning(subEx, "Impossible de lire le périphérique WASAPI");
+                        }
+                        finally
+                        {
+                            device.Dispose();
                         }
                     }
                 }
@@ -158,7 +162,7 @@ namespace AudioLogger.GUI
                 {
                     // This uses a separate enumerator from the capture block, so a failure there
                     // does not stop render endpoints from being listed.
-                    var enumerator = new MMDeviceEnumerator();
+                    using var enumerator = new MMDeviceEnumerator();
                     var wasapiRenderDevices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.All);
 
                     Log.Information("Périphériques WASAPI (sortie/loopback) détectés : {Count}", wasapiRenderDevices.Count);
@@ -178,6 +182,10 @@ namespace AudioLogger.GUI
                         catch (Exception subEx)
                         {
                             Log.Warning(subEx, "Impossible de lire le périphérique WASAPI sortie");
+                        }
+                        finally
+                        {
+                            device.Dispose();
                         }
                     }
                 }
@@ -289,7 +297,7 @@ namespace AudioLogger.GUI
 
         private void BrowseFolder_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new System.Windows.Forms.FolderBrowserDialog();
+            using var dialog = new System.Windows.Forms.FolderBrowserDialog();
 
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {

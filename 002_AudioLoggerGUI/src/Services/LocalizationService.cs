@@ -117,8 +117,8 @@ namespace AudioLogger.GUI.Services
                 _ => GetFrenchTranslations()
             };
 
-            // If the write fails, _currentTranslations is never assigned, so the previous
-            // language's table stays active.
+            // The built-in table is used even if the file cannot be written.
+            _currentTranslations = translations;
             try
             {
                 var filePath = Path.Combine(_localizationPath, $"{languageCode}.json");
@@ -128,7 +128,6 @@ namespace AudioLogger.GUI.Services
                     Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
                 });
                 File.WriteAllText(filePath, json);
-                _currentTranslations = translations;
             }
             catch (Exception ex)
             {
