@@ -11,6 +11,7 @@ namespace AudioLogger.Web.Controllers;
 public class RecordingsController : ControllerBase
 {
     private readonly ConfigurationService _configService;
+    private static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac" };
 
     public RecordingsController(ConfigurationService configService)
     {
@@ -34,10 +35,9 @@ public class RecordingsController : ControllerBase
             if (stream == null || !Directory.Exists(stream.OutputDirectory))
                 continue;
 
-            var audioExtensions = new[] { ".mp3", ".wav", ".aac" };
             var files = Directory.GetFiles(stream.OutputDirectory, "*.*", SearchOption.AllDirectories)
                 .Select(f => new FileInfo(f))
-                .Where(f => audioExtensions.Contains(f.Extension.ToLower()))
+                .Where(f => AudioExtensions.Contains(f.Extension.ToLower()))
                 .Where(f => !startDate.HasValue || f.CreationTime >= startDate.Value)
                 .Where(f => !endDate.HasValue || f.CreationTime <= endDate.Value)
                 .Select(f => new {
@@ -118,7 +118,7 @@ public class RecordingsController : ControllerBase
             {
                 // Seuls les fichiers audio comptent, comme dans la liste des enregistrements
                 var files = Directory.GetFiles(stream.OutputDirectory, "*.*", SearchOption.AllDirectories)
-                    .Where(f => new[] { ".mp3", ".wav", ".aac" }.Contains(Path.GetExtension(f).ToLower())).ToArray();
+                    .Where(f => AudioExtensions.Contains(Path.GetExtension(f).ToLower())).ToArray();
                 totalFiles += files.Length;
                 totalSize += files.Sum(f => new FileInfo(f).Length);
             }
