@@ -281,14 +281,14 @@ public class AudioRecorder : IDisposable
     
     private string ExtractDeviceName(string? fullDeviceName)
     {
-        // Свойство "[WASAPI-LOOPBACK] Pavu Mix (Drivers (High Definition Audio Device))"
-        // Экстрактить только "Pavu Mix"
+        // Exemple : "[WASAPI-LOOPBACK] Pavu Mix (Drivers (High Definition Audio Device))"
+        // N'en extraire que "Pavu Mix"
         if (string.IsNullOrEmpty(fullDeviceName)) return string.Empty;
         
-        // Удалить префиксы [WASAPI-LOOPBACK], [WASAPI], [MME]
+        // Retirer les préfixes [WASAPI-LOOPBACK], [WASAPI], [MME]
         string name = fullDeviceName;
         
-        // Удалить [MODE]
+        // Retirer [MODE]
         int bracketEnd = name.IndexOf(']');
         // Only a bracket after position 0 is skipped. This removes the "[MODE]" prefix and
         // everything before it, for example "[WASAPI] Mic (Realtek)" becomes "Mic (Realtek)".
@@ -297,7 +297,7 @@ public class AudioRecorder : IDisposable
             name = name.Substring(bracketEnd + 1).Trim();
         }
         
-        // Удалить "(Source Description)" ou "(Device Description)"
+        // Retirer "(Source Description)" ou "(Device Description)"
         int parenthesisStart = name.LastIndexOf('(');
         // The last "(" cuts off the trailing description, so "Mic (Realtek)" becomes "Mic". A name
         // that starts with "(" is left whole, because the index is 0.
@@ -306,7 +306,7 @@ public class AudioRecorder : IDisposable
             name = name.Substring(0, parenthesisStart).Trim();
         }
         
-        // Удалить "[XXX]"
+        // Retirer "[XXX]"
         int squareBracket = name.LastIndexOf('[');
         // Any later "[XXX]" tag is dropped the same way. A leading "[" is kept for the same reason
         // as above.

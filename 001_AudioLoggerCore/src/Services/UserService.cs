@@ -27,12 +27,12 @@ public class UserService : IDisposable
         _usersFilePath = usersFilePath ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.json");
         var loaded = LoadUsers();
         
-        // Créer un utilisateur admin par défaut si aucun utilisateur n'existe
+        // Créer les utilisateurs par défaut (admin et user) si aucun utilisateur n'existe
         if (loaded && !_users.Any())
         {
             // Runs only for a missing file or an empty list. A file that failed to read or parse
             // is left as it is, so its accounts are not overwritten by the defaults.
-            CreateDefaultAdminUser();
+            CreateDefaultUsers();
         }
 
         // Surveiller les changements du fichier
@@ -139,7 +139,7 @@ public class UserService : IDisposable
         }
     }
 
-    private void CreateDefaultAdminUser()
+    private void CreateDefaultUsers()
     {
         var adminUser = new User
         {
