@@ -145,7 +145,6 @@ class Program
         app.MapControllers();
         app.MapFallbackToFile("index.html");
 
-        var recordingService = app.Services.GetRequiredService<AudioRecordingService>();
         var cleanupService = app.Services.GetRequiredService<CleanupService>();
         cleanupService.Start();
 

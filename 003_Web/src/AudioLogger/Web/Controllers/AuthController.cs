@@ -126,13 +126,13 @@ public class AuthController : ControllerBase
     [Authorize]
     public IActionResult GetCurrentUser()
     {
-        var username = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        if (username == null)
+        var userId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        if (userId == null)
         {
             return Unauthorized();
         }
 
-        var user = _userService.GetUserById(username);
+        var user = _userService.GetUserById(userId);
         if (user == null)
         {
             return NotFound();

@@ -67,14 +67,14 @@ public class RecordingsController : ControllerBase
             return NotFound("Flux non trouvé");
 
         var filePath = Path.Combine(stream.OutputDirectory, Path.GetFileName(fileName));
-        if (!System.IO.File.Exists(filePath)) // ✅ Utiliser System.IO.File
+        if (!System.IO.File.Exists(filePath))
             return NotFound("Fichier non trouvé");
 
         try
         {
-            var stream2 = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             var contentType = GetContentType(Path.GetExtension(fileName));
-            return File(stream2, contentType, fileName, enableRangeProcessing: true);
+            return File(fileStream, contentType, fileName, enableRangeProcessing: true);
         }
         catch (Exception ex)
         {

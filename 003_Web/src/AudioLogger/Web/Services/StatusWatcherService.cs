@@ -81,7 +81,7 @@ public class StatusWatcherService : IHostedService, IDisposable
                 Serilog.Log.Debug("status.json modifié, diffusion via WebSocket ({Count} statuts)", statuses.Count);
                 var message = new WebSocketMessage
                 {
-                    Type = "stream_status_update",
+                    Type = WebSocketMessageTypes.StreamStatusUpdate,
                     Data = new { streams = statuses }
                 };
                 _webSocketService.BroadcastMessage(message);
@@ -128,7 +128,7 @@ public class StatusWatcherService : IHostedService, IDisposable
             {
                 var message = new WebSocketMessage
                 {
-                    Type = "stream_status_update",
+                    Type = WebSocketMessageTypes.StreamStatusUpdate,
                     Data = new { streams = statuses }
                 };
                 _webSocketService.BroadcastMessage(message);

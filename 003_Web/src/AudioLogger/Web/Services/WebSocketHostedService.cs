@@ -51,7 +51,7 @@ public class WebSocketHostedService : IHostedService
     {
         var message = new WebSocketMessage
         {
-            Type = "stream_status_update",
+            Type = WebSocketMessageTypes.StreamStatusUpdate,
             Data = status
         };
         _webSocketService.BroadcastMessage(message);
@@ -61,7 +61,7 @@ public class WebSocketHostedService : IHostedService
     {
         var message = new WebSocketMessage
         {
-            Type = "recording_complete",
+            Type = WebSocketMessageTypes.RecordingComplete,
             Data = session
         };
         _webSocketService.BroadcastMessage(message);
@@ -71,7 +71,7 @@ public class WebSocketHostedService : IHostedService
     {
         var message = new WebSocketMessage
         {
-            Type = "stream_error",
+            Type = WebSocketMessageTypes.StreamError,
             Data = new { error.streamName, error.error }
         };
         _webSocketService.BroadcastMessage(message);
@@ -81,7 +81,7 @@ public class WebSocketHostedService : IHostedService
     {
         var message = new WebSocketMessage
         {
-            Type = "cleanup_complete",
+            Type = WebSocketMessageTypes.CleanupComplete,
             Data = result
         };
         _webSocketService.BroadcastMessage(message);
