@@ -71,16 +71,16 @@ namespace AudioLogger.GUI
         private void InitializeServices()
         {
             // Créer le dossier de logs si nécessaire
-            var logPath = Path.Combine(
+            var appDataPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "AudioLogger");
-            if (!Directory.Exists(logPath))
+            if (!Directory.Exists(appDataPath))
             {
-                Directory.CreateDirectory(logPath);
+                Directory.CreateDirectory(appDataPath);
             }
             
             // Configurer Serilog pour la GUI avec TextBox
-            var logsPath = Path.Combine(logPath, "logs");
+            var logsPath = Path.Combine(appDataPath, "logs");
             if (!Directory.Exists(logsPath))
             {
                 Directory.CreateDirectory(logsPath);
@@ -122,8 +122,8 @@ namespace AudioLogger.GUI
                 "AudioLogger",
                 "commands.json");
 
-            // The license service is created before the recording service, which receives it,
-            // presumably to check limits when a stream starts.
+            // The license service is created before the recording service, which receives it to
+            // check limits when a stream starts.
             _configService = new ConfigurationService(sharedConfigPath);
             _licenseService = new LicenseService("https://api.licensing.example", ""); // N'utilise plus HWID
             _recordingService = new AudioRecordingService(_configService, _licenseService);
@@ -209,10 +209,10 @@ namespace AudioLogger.GUI
                     return;
                 }
 
-                var config = _configService.GetAllAudioStreams();
-                if (config == null)
+                var streams = _configService.GetAllAudioStreams();
+                if (streams == null)
                 {
-                    config = new List<AudioStreamConfig>();
+                    streams = new List<AudioStreamConfig>();
                 }
                 
                 var statuses = _recordingService.GetAllStatuses();
@@ -222,7 +222,7 @@ namespace AudioLogger.GUI
                 }
                 
                 // Créer une collection de données pour le DataGrid
-                var streamsData = config.Select(s => new
+                var streamsData = streams.Select(s => new
                 {
                     Id = s.Id,
                     Name = s.Name,
@@ -561,10 +561,10 @@ namespace AudioLogger.GUI
             try
             {
                 // If no account named "user" exists, nothing happens and no message is shown.
-                var userUser = _userService.GetUserByUsername("user");
-                if (userUser != null)
+                var standardUser = _userService.GetUserByUsername("user");
+                if (standardUser != null)
                 {
-                    if (_userService.ChangePassword(userUser.Id, newPassword))
+                    if (_userService.ChangePassword(standardUser.Id, newPassword))
                     {
                         MessageBox.Show("Mot de passe utilisateur changé avec succès", "Succès", MessageBoxButton.OK, MessageBoxImage.Information);
                         TxtUserPassword.Clear();
@@ -604,14 +604,14 @@ namespace AudioLogger.GUI
         {
             try
             {
-                var sharedConfigPath = Path.Combine(
+                var sharedFolder = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "AudioLogger");
                 
-                var usersPath = Path.Combine(sharedConfigPath, "users.json");
-                var configPath = Path.Combine(sharedConfigPath, "config.json");
-                var statusPath = Path.Combine(sharedConfigPath, "status.json");
-                var commandsPath = Path.Combine(sharedConfigPath, "commands.json");
+                var usersPath = Path.Combine(sharedFolder, "users.json");
+                var configPath = Path.Combine(sharedFolder, "config.json");
+                var statusPath = Path.Combine(sharedFolder, "status.json");
+                var commandsPath = Path.Combine(sharedFolder, "commands.json");
                 
                 // Charger la config pour obtenir les ports
                 var config = _configService.GetConfiguration();
@@ -649,7 +649,7 @@ namespace AudioLogger.GUI
                 
                 var workingDirectory = Path.GetDirectoryName(webExePath);
                 
-                // Démarrer le serveur Web (HttpListener/WebSocket - pas besoin d'ASP.NET Core ni admin)
+                // Démarrer le serveur Web (AudioLogger.Web, ASP.NET Core) en processus enfant
                 _webServerProcess = Process.Start(new ProcessStartInfo
                 {
                     FileName = webExePath,
